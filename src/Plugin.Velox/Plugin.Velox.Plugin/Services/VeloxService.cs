@@ -5,7 +5,6 @@ using Maps.Plugin.Velox.Plugin.AnalyticsProvider;
 using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider;
 using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.Dataset;
-using Maps.Plugins.Interfaces.Services.AnalyticsService.DatasetData;
 using Maps.Plugins.Services;
 
 namespace Maps.Plugin.Velox.Plugin.Services

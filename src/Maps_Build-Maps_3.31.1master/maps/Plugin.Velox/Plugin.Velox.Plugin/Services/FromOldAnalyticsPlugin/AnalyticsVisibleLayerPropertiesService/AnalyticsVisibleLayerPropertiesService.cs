@@ -1,5 +1,3 @@
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Interfaces.Dataset;
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Interfaces.TileLayer.LayerData;
 using Maps.Plugins;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
@@ -9,7 +7,6 @@ using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.TileLa
 using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.VisibleLayerData;
 using Maps.Plugins.Services.AnalyticsService;
 using Maps.Plugins.Services.Layers.DataCache;
-using Maps.Plugins.ViewModels.Legends;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
