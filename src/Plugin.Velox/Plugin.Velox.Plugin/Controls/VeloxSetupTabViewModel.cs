@@ -82,7 +82,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
             {
                 if (AnalyticsService.Current != null)
                 {
-                    if (AnalyticsService.Current.ProviderService.ConnectedStatus != ConnectedStatus.Ok)
+                    if (AnalyticsService.Current.ProviderService.ConnectedStatus != ConnectedStatus.Connected)
                     {
                         return AnalyticsService.Current.ProviderService.ConnectedStatusHint;
                     }
@@ -165,7 +165,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
 
         public bool IsVeloxUsed => AnalyticsService?.Current?.ProviderService != null &&
                                    AnalyticsService.Current?.ProviderService.ProviderApplicationName == "Velox" &&
-                                   AnalyticsService.Current?.ProviderService.ConnectedStatus == ConnectedStatus.Ok;
+                                   AnalyticsService.Current?.ProviderService.ConnectedStatus == ConnectedStatus.Connected;
 
         public VeloxSetupTabViewModel(IVeloxSettings settings)
         {
