@@ -146,8 +146,6 @@ namespace Rendario.Types
         }
 
         public double RawValue { get; }
-
-        public override string ToString() => RawValue + " s";
     }
 }
 

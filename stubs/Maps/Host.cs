@@ -76,7 +76,7 @@ namespace Maps.Host
             return Path.Combine(ProjectFolder, pluginNames.TryGetValue(pluginGuid, out var name) ? name : pluginGuid.ToString());
         }
 
-        public string GetSettingsPath(Guid pluginGuid, string name) => Path.Combine(GetPluginProjectFolder(pluginGuid), name + ".xml");
+        private string GetSettingsPath(Guid pluginGuid, string name) => Path.Combine(GetPluginProjectFolder(pluginGuid), name + ".xml");
 
         public T GetSettings<T>(Guid pluginGuid, string name, IEnumerable<Type> knownTypes) where T : class
         {
