@@ -44,6 +44,9 @@ namespace Maps.Plugin.Velox.Plugin.Tests
             session.Host.Analytics.RegisterAnalyticsProvider(AnalyticsProviderType.None, provider.Object);
             session.Host.Analytics.SetAnalyticsProvider(AnalyticsProviderType.None);
             VeloxPluginServices.Get<IAnalyticsLayerDataService>().CreateLayerData(layer).IsAcquisitionEnabled = true;
+            // a tile layer removed and added again is followed as before
+            session.Host.Layers.Remove(layer);
+            session.Host.Layers.Add(layer);
 
             layer.Channels.Add(new ChannelDefinition(fe, "Fe"));
             layer.Channels.Add(new ChannelDefinition(feEels, "Fe EELS"));
@@ -107,6 +110,10 @@ namespace Maps.Plugin.Velox.Plugin.Tests
             Assert.True(edsButton.IsSelected);
             Assert.Equal(new[] { true, false, false, false }, layer.Channels.Select(channel => channel.IsVisible));
             Assert.Equal(new[] { true, true, false, false }, layer.Channels.Select(channel => channel.IsSelectable));
+
+            // a layer without channels selected: no buttons of the previous layer stay
+            session.Host.Selection.CurrentLayer = Mock.Of<ILayer>();
+            Assert.Empty(modes.ModeButtons);
         }
 
         private static IChannel Channel(Guid id, Guid group)

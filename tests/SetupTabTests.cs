@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Maps.Common.PerseusBase;
 using Maps.Licensing.Interfaces;
 using Maps.Plugin.Velox.Plugin.Controls;
 using Maps.Plugin.Velox.Plugin.Services;
 using Maps.Plugins.ViewModels;
+using Moq;
 using Rendario.Applications.Perseus.Base.Types;
 using Xunit;
 using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
@@ -53,6 +55,11 @@ namespace Maps.Plugin.Velox.Plugin.Tests
             var tab = new VeloxSetupTabViewModel(new VeloxSettings { DefaultAdditiveOpacity = 0.3 });
             var layer = session.AddTileLayer();
             Assert.True(tab.IsEnabled);
+            session.Host.JobDirector.State = JobState.Idle;
+            Assert.True(tab.IsEnabled);
+            session.Host.JobDirector.CurrentJob = Mock.Of<IAcquisitionJob>(job => job.Contains(layer.Guid));
+            Assert.False(tab.IsEnabled);
+            session.Host.JobDirector.CurrentJob = null;
 
             tab.ToggleIsAcquisitionAllowedCommand.Execute(null);
 

@@ -137,9 +137,9 @@ namespace Maps.Plugin.Velox.Plugin.Controls.QuantModeControl
         private void UpdateState()
         {
             channelGroupMapping.Clear();
+            UpdateModeButtons();
             if (currentLayer != null)
             {
-                UpdateModeButtons();
                 UpdateGroupMappings();
                 DetermineDefaultGroup();
             }

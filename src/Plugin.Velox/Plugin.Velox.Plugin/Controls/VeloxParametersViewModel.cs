@@ -240,12 +240,13 @@ namespace Maps.Plugin.Velox.Plugin.Controls
                     {
                         var dataset = layer.GetAnalyticsDataset();
 
-                        setupResult = dataset.Setup();
-                        if (setupResult == null)
+                        var layerSetupResult = dataset.Setup();
+                        if (layerSetupResult == null)
                         {
                             // requested reset
                             dataset.Reset();
                         }
+                        setupResult = layerSetupResult ?? setupResult;
                     }
 
                     if (setupResult == null)

@@ -104,8 +104,8 @@ namespace Maps.Plugin.Velox.Plugin.Controls
                 bool res = false;
                 if (selectedLayer is ITileLayer tileLayer)
                 {
-                    var isMatchingJob = JobDirector.State == JobState.Idle || (JobDirector.State == JobState.Busy &&
-                        JobDirector.CurrentJob is IAcquisitionJob job && job.Contains(tileLayer.Guid));
+                    var isMatchingJob = (JobDirector.State == JobState.Idle || JobDirector.State == JobState.Busy) &&
+                        JobDirector.CurrentJob is IAcquisitionJob job && job.Contains(tileLayer.Guid);
                     res = !tileLayer.AllTilesAreAcquired && !isMatchingJob;
                 }
                 return res;

@@ -478,7 +478,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
         {
             if (veloxDataset.Results.ExtraFiles?.Count > 0)
             {
-                string outputDirectory = GetExtraFilesDirectory();
+                string outputDirectory = GetExtraFilesDirectory(configurationProvider);
                 if (!Directory.Exists(outputDirectory))
                 {
                     Directory.CreateDirectory(outputDirectory);
@@ -514,6 +514,11 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
             {
                 veloxDataset.Results.ChannelListChanged -= Results_ChannelListChanged;
                 veloxDataset.Results.ImageResultAvailable -= Results_ImageResultAvailable;
+                analyticsLayerData.MiningTagsAreValidChanged -= OnVeloxDatasetOnCanAcquireChanged;
+                veloxDataset.CanAcquireChanged -= OnVeloxDatasetOnCanAcquireChanged;
+                veloxDataset.CanAcquireHintChanged -= OnVeloxDatasetOnCanAcquireChanged;
+                veloxDataset.AcquisitionReporter.StateChanged -= AcquisitionReporter_StateChanged;
+                veloxDataset.AcquisitionReporter.DescriptionChanged -= AcquisitionReporterOnDescriptionChanged;
             }
         }
 

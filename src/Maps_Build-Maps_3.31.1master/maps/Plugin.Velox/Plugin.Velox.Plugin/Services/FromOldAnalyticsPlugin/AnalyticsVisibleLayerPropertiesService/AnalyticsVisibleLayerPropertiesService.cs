@@ -103,11 +103,11 @@ namespace Maps.Plugin.Velox.Plugin.Services
             if (args.Layer is IMultiChannelVisibleLayer visibilityLayer)
             {
                 ((INotifyCollectionChanged)visibilityLayer.ChannelDefinitions).CollectionChanged -= ChannelDefinitions_CollectionChanged;
+                adapterCache.Remove(visibilityLayer.ChannelDefinitions);
 
                 if (!(visibilityLayer is ITileLayer))
                 {
                     visibleLayerPropertiesCache.RemoveParameters(visibilityLayer);
-                    adapterCache.Remove(visibilityLayer.ChannelDefinitions);
                 }
             }
         }
@@ -323,6 +323,7 @@ namespace Maps.Plugin.Velox.Plugin.Services
             catch (Exception ex)
             {
                 Log.Error("Exception in AnalyticsVisibleLayerPropertiesService.CopyAnalyticsProperties.", ex);
+                analyticsVisibleLayerProperties = null;
             }
             
             return analyticsVisibleLayerProperties;
