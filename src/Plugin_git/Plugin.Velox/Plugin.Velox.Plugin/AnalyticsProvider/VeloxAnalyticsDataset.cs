@@ -478,7 +478,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
         {
             if (veloxDataset.Results.ExtraFiles?.Count > 0)
             {
-                string outputDirectory = GetExtraFilesDirectory(configurationProvider);
+                string outputDirectory = Workspace;
                 if (!Directory.Exists(outputDirectory))
                 {
                     Directory.CreateDirectory(outputDirectory);
