@@ -288,15 +288,15 @@ namespace Maps.Plugin.Velox.Plugin
         {
             AnalyticsLayerDataService analyticsLayerDataService = new AnalyticsLayerDataService(serviceFactory, layersManagerService, analyticsService, configurationProvider);
 
-            AnalyticsVisibleLayerPropertiesService analtyicsVisibleLayerService = new AnalyticsVisibleLayerPropertiesService(
+            AnalyticsVisibleLayerPropertiesService analyticsVisibleLayerService = new AnalyticsVisibleLayerPropertiesService(
                 new VisibleLayerDataCache<AnalyticsVisibleLayerProperties>(PluginGuid, serviceFactory),
                 layersManagerService,
                 analyticsLayerDataService,
                 applicationService,
                 stitchingService);
-            analyticsLayerDataService.InjectMessyDepenency(analtyicsVisibleLayerService);
+            analyticsLayerDataService.InjectMessyDependency(analyticsVisibleLayerService);
 
-            VeloxPluginServices.Register<IAnalyticsVisibleLayerPropertiesService>(() => analtyicsVisibleLayerService);
+            VeloxPluginServices.Register<IAnalyticsVisibleLayerPropertiesService>(() => analyticsVisibleLayerService);
             VeloxPluginServices.Register<IAnalyticsLayerDataService>(() => analyticsLayerDataService);
             VeloxPluginServices.Register<IAnalyticsDatasetStorageService>(() => new AnalyticsDatasetStorageService());
 

@@ -20,13 +20,12 @@ using Maps.Plugins.Services;
 using IConfigurationProvider = Maps.Plugins.Interfaces.Services.IConfigurationProvider;
 using IFdiResult = Maps.Plugin.Velox.Manager.Interfaces.IImageResult;
 using IImageResult = Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.Dataset.IImageResult;
-using IVeloxAnalyticsDataset = Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.Dataset.IAnalyticsDataset;
 using VeloxAcquisitionState = Maps.Plugin.Velox.Manager.Interfaces.VeloxAcquisitionState;
 using VeloxSetupState = Maps.Plugin.Velox.Manager.Interfaces.VeloxSetupState;
 
 namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
 {
-    public class VeloxAnalyticsDataset : IVeloxAnalyticsDataset, IDisposable
+    public class VeloxAnalyticsDataset : IAnalyticsDataset, IDisposable
     {
         #region Properties
 
@@ -295,7 +294,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
                 Log.Info($"Acquiring on dataset {veloxDataset.Id} " +
                                    $"with parameters {{X: {acquisitionParameters.X}, Y: {acquisitionParameters.Y}, Z: {acquisitionParameters.Z}");
 
-                List<Guid> YResult = null;
+                List<Guid> imageIds = null;
 
                 var currentAttemptNo = 1;
                 var maxAttempts = 5;
@@ -304,7 +303,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
                 {
                     try
                     {
-                        YResult = VeloxService.VeloxManager.AcquireDataset(veloxDataset, new VeloxAcquisitionParameters
+                        imageIds = VeloxService.VeloxManager.AcquireDataset(veloxDataset, new VeloxAcquisitionParameters
                         {
                             X = acquisitionParameters.X,
                             Y = acquisitionParameters.Y,
@@ -334,7 +333,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
                     throw new Exception(stringBuilder.ToString(), lastException);
                 }
 
-                if (YResult == null)
+                if (imageIds == null)
                 {
                     var processingComponent = "\"" + VeloxService.ProviderApplicationName + "\"";
                     Log.Info("Acquisition finished for " + processingComponent + ". result: null");
@@ -343,10 +342,10 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
                         $"Please check if any images are acquired by {processingComponent}.");
                 }
 
-                Log.Info($"Acquisition finished with {YResult.Count} results: {string.Join(", ", YResult)}");
+                Log.Info($"Acquisition finished with {imageIds.Count} results: {string.Join(", ", imageIds)}");
 
                 var imageResults = new List<IImageResult>();
-                foreach (Guid image in YResult)
+                foreach (Guid image in imageIds)
                 {
                     Log.Info($"Getting image result {image}...");
                     imageResults.Add(new VeloxImageResult(veloxDataset.Results.GetImageResult(image)));
@@ -394,7 +393,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
             projectConfigurationProvider.StoreLayerData(PluginGuidHolder.Guid, layer as ILayerPluginInfo, analyticsLayerData);
         }
 
-        public void Copy(IVeloxAnalyticsDataset analyticsDataset)
+        public void Copy(IAnalyticsDataset analyticsDataset)
         {
 
             // Just copy minimal needed info

@@ -39,13 +39,13 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
         {
             get
             {
-                var tmp = new Dictionary<string, string>();
+                var metadata = new Dictionary<string, string>();
                 foreach (var keyValuePair in (Dictionary<string, object>)this.imageResult.Metadata)
                 {
-                    tmp.Add(keyValuePair.Key, keyValuePair.Value?.ToString());
+                    metadata.Add(keyValuePair.Key, keyValuePair.Value?.ToString());
                 }
 
-                return tmp;
+                return metadata;
             }
         }
     }

@@ -44,17 +44,17 @@ namespace Maps.Plugin.Velox.Plugin.Controls
         /// <summary>
         /// Initializes a new instance of the <see cref="VeloxParametersViewModel" /> class.
         /// </summary>
-        /// <param name="mm">The microscope manager.</param>
-        /// <param name="ss">The selection service.</param>
+        /// <param name="microscopeManager">The microscope manager.</param>
+        /// <param name="selectionService">The selection service.</param>
         /// <param name="dialogService">The dialog service.</param>
         /// <param name="logger">The logger.</param>
         /// <param name="translationService">The translation service.</param>
         /// <param name="layerManager">The layer manager.</param>
         /// <param name="analyticsService">The analytics service.</param>
-        public VeloxParametersViewModel(IMicroscopeManager mm, ISelectionService ss, IDialogService dialogService, IMixedLoggingService logger, ITranslationService translationService, ILayersManagerService layerManager, IAnalyticsService analyticsService)
+        public VeloxParametersViewModel(IMicroscopeManager microscopeManager, ISelectionService selectionService, IDialogService dialogService, IMixedLoggingService logger, ITranslationService translationService, ILayersManagerService layerManager, IAnalyticsService analyticsService)
         {
-            MicroscopeManager = mm;
-            SelectionService = ss;
+            MicroscopeManager = microscopeManager;
+            SelectionService = selectionService;
             this.dialogService = dialogService;
             this.logger = logger;
             this.translationService = translationService;

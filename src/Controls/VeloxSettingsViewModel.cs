@@ -11,7 +11,7 @@ using Maps.Plugins.ViewModels.Interfaces;
 namespace Maps.Plugin.Velox.Plugin.Controls
 {
     /// <summary>
-    /// View model of the <see cref="VeloxSettingsControl"/>.
+    /// View model of the <see cref="VeloxSettingsView"/>.
     /// </summary>
     /// <seealso cref="Maps.Plugins.ViewModels.ViewModelBase" />
     /// <seealso cref="Maps.Plugins.ViewModels.Interfaces.ISettings" />

@@ -49,7 +49,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
                         {
                             if (AnalyticsService.IsAvailable)
                             {
-                                tileLayer.GetAnalyticsDataset().CanAcquireChanged -= SetupTabViewModel_CanAcquireChanged;
+                                tileLayer.GetAnalyticsDataset().CanAcquireChanged -= AnalyticsDataset_CanAcquireChanged;
                             }
                             tileLayer.AllTilesAreAcquiredChanged -= SelectedTileLayer_AllTilesAreAcquiredChanged;
                         }
@@ -62,7 +62,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
                         {
                             if (AnalyticsService.IsAvailable)
                             {
-                                tileLayer.GetAnalyticsDataset().CanAcquireChanged += SetupTabViewModel_CanAcquireChanged;
+                                tileLayer.GetAnalyticsDataset().CanAcquireChanged += AnalyticsDataset_CanAcquireChanged;
                             }
                             tileLayer.AllTilesAreAcquiredChanged += SelectedTileLayer_AllTilesAreAcquiredChanged;
                         }
@@ -339,7 +339,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
             }
         }
 
-        private void SetupIfNeccessary()
+        private void SetupIfNecessary()
         {
             if (IsEdsAcquisitionChecked && IsVeloxUsed && !IsSetup && IsEnabled)
             {
@@ -352,7 +352,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
             OnPropertyChanged("IsEnabled");
         }
 
-        private void SetupTabViewModel_CanAcquireChanged(object sender, EventArgs e)
+        private void AnalyticsDataset_CanAcquireChanged(object sender, EventArgs e)
         {
             OnPropertyChanged("IsSetup");
         }
@@ -363,7 +363,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
 
             OnPropertyChanged("IsSetup");
             UpdateParametersViewModels();
-            SetupIfNeccessary();
+            SetupIfNecessary();
         }
 
         private void ProviderService_ConnectedStatusHintChanged(object sender, EventArgs e)

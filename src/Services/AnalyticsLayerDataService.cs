@@ -39,7 +39,7 @@ namespace Maps.Plugin.Velox.Plugin.Services
             layersManagerService.LayerRemoved += LayersManagerService_TileLayerRemoved;
         }
 
-        public void InjectMessyDepenency(IAnalyticsVisibleLayerPropertiesService analyticsVisibleLayerPropertiesService)
+        public void InjectMessyDependency(IAnalyticsVisibleLayerPropertiesService analyticsVisibleLayerPropertiesService)
         {
             this.analyticsVisibleLayerPropertiesService = analyticsVisibleLayerPropertiesService;
         }

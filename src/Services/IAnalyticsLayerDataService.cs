@@ -6,14 +6,14 @@ namespace Maps.Plugin.Velox.Plugin.Services
 {
     public interface IAnalyticsLayerDataService
     {
-        IAnalyticsLayerData GetLayerData(ILayer analtyicsTileLayer);
+        IAnalyticsLayerData GetLayerData(ILayer analyticsTileLayer);
 
         /// <summary>
         /// Creates and assigns a new AnalyticsLayerData to the given layer
         /// </summary>
-        /// <param name="analtyicsTileLayer"></param>
+        /// <param name="analyticsTileLayer"></param>
         /// <returns></returns>
-        IAnalyticsLayerData CreateLayerData(ILayer analtyicsTileLayer);
+        IAnalyticsLayerData CreateLayerData(ILayer analyticsTileLayer);
 
         void OnExportLayer(ITileLayer sourceTileLayer, ITileLayer targetTileLayer, IConfigurationProvider targetProjectConfigurationProvider);
     }

@@ -25,7 +25,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls.QuantModeControl
         private IMultiChannelVisibleLayer currentLayer = null;
         private readonly Dictionary<Guid, List<IChannelDefinition>> channelGroupMapping = new Dictionary<Guid, List<IChannelDefinition>>();
 
-        private IAnalyticsVisibleLayerPropertiesService analyticsVisibleLayerPropertiesService => VeloxPluginServices.Get<IAnalyticsVisibleLayerPropertiesService>();
+        private IAnalyticsVisibleLayerPropertiesService AnalyticsVisibleLayerPropertiesService => VeloxPluginServices.Get<IAnalyticsVisibleLayerPropertiesService>();
         private ISelectionService SelectionService => VeloxPluginServices.Get<ISelectionService>();
 
         /// <summary>
@@ -55,14 +55,14 @@ namespace Maps.Plugin.Velox.Plugin.Controls.QuantModeControl
 
             ModeButtons = new List<ModeButtonViewModel>().AsReadOnly();
 
-            analyticsVisibleLayerPropertiesService.PropertiesCreated += AnalyticsVisibleLayerPropertiesService_PropertiesCreated;
+            AnalyticsVisibleLayerPropertiesService.PropertiesCreated += AnalyticsVisibleLayerPropertiesService_PropertiesCreated;
         }
 
         protected override void OnDispose(bool disposing)
         {
             if (disposing)
             {
-                analyticsVisibleLayerPropertiesService.PropertiesCreated -= AnalyticsVisibleLayerPropertiesService_PropertiesCreated;
+                AnalyticsVisibleLayerPropertiesService.PropertiesCreated -= AnalyticsVisibleLayerPropertiesService_PropertiesCreated;
                 SelectionService.CurrentLayerChanged -= SelectionService_CurrentLayerChanged;
                 if (currentLayer != null && currentLayer.ChannelDefinitions is INotifyCollectionChanged channels)
                 {
@@ -95,9 +95,9 @@ namespace Maps.Plugin.Velox.Plugin.Controls.QuantModeControl
 
         private void RefreshForCurrentLayer()
         {
-            if (currentLayer != null && currentLayer.ChannelDefinitions is INotifyCollectionChanged channels1)
+            if (currentLayer != null && currentLayer.ChannelDefinitions is INotifyCollectionChanged previousChannels)
             {
-                channels1.CollectionChanged -= ChannelDefinitions_CollectionChanged;
+                previousChannels.CollectionChanged -= ChannelDefinitions_CollectionChanged;
                 if (properties != null)
                 {
                     properties.PropertyChanged -= AnalyticsProperties_PropertyChanged;
@@ -108,10 +108,10 @@ namespace Maps.Plugin.Velox.Plugin.Controls.QuantModeControl
 
             currentLayer = SelectionService.CurrentLayer as IMultiChannelVisibleLayer;
 
-            if (currentLayer != null && currentLayer.ChannelDefinitions is INotifyCollectionChanged channels2)
+            if (currentLayer != null && currentLayer.ChannelDefinitions is INotifyCollectionChanged currentChannels)
             {
-                channels2.CollectionChanged += ChannelDefinitions_CollectionChanged;
-                properties = analyticsVisibleLayerPropertiesService.GetVisibleLayerProperties(currentLayer);
+                currentChannels.CollectionChanged += ChannelDefinitions_CollectionChanged;
+                properties = AnalyticsVisibleLayerPropertiesService.GetVisibleLayerProperties(currentLayer);
                 if (properties != null)
                 {
                     properties.PropertyChanged += AnalyticsProperties_PropertyChanged;
