@@ -390,7 +390,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
                 projectConfigurationProvider = ConfigurationProvider;
             }
 
-            projectConfigurationProvider.StoreLayerData(PluginGuidHolder.Guid, layer as ILayerPluginInfo, analyticsLayerData);
+            projectConfigurationProvider.StoreLayerData(PluginGuidHolder.Guid, layer, analyticsLayerData);
         }
 
         public void Copy(IAnalyticsDataset analyticsDataset)

@@ -40,7 +40,7 @@ namespace Maps.Plugin.Velox.Plugin.AnalyticsProvider
             get
             {
                 var metadata = new Dictionary<string, string>();
-                foreach (var keyValuePair in (Dictionary<string, object>)this.imageResult.Metadata)
+                foreach (var keyValuePair in this.imageResult.Metadata)
                 {
                     metadata.Add(keyValuePair.Key, keyValuePair.Value?.ToString());
                 }

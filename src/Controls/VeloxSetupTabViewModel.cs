@@ -133,8 +133,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
                 {
                     if (AnalyticsService.IsAvailable)
                     {
-                        var analyticsService = AnalyticsService.Current;
-                        if (analyticsService != null)
+                        if (AnalyticsService.Current != null)
                         {
                             tileLayer.GetAnalyticsDataset().IsAcquisitionEnabled = value;
                             if (value)
@@ -263,8 +262,7 @@ namespace Maps.Plugin.Velox.Plugin.Controls
             {
                 if (AnalyticsService.IsAvailable)
                 {
-                    var analyticsService = AnalyticsService.Current;
-                    if (analyticsService != null)
+                    if (AnalyticsService.Current != null)
                     {
                         tileLayer.GetAnalyticsDataset().IsAcquisitionEnabled = IsEdsAcquisitionChecked;
                     }

@@ -116,8 +116,8 @@ namespace Maps.Plugin.Velox.Plugin.Services
             var analyticsLayerData = new AnalyticsLayerData();
             analyticsLayerData.CopyFrom(sourceLayerData);
 
-            var sourceDataset = Maps.Plugins.Services.AnalyticsService.TileLayerExtensions.GetAnalyticsDataset(sourceTileLayer);
-            var targetDataset = Maps.Plugins.Services.AnalyticsService.TileLayerExtensions.GetAnalyticsDataset(targetTileLayer, targetProjectConfigurationProvider);
+            var sourceDataset = sourceTileLayer.GetAnalyticsDataset();
+            var targetDataset = targetTileLayer.GetAnalyticsDataset(targetProjectConfigurationProvider);
             targetDataset.Copy(sourceDataset);
 
             analyticsLayerData.FdiDatasetId = targetDataset.Id;

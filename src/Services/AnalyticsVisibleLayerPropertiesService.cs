@@ -146,7 +146,7 @@ namespace Maps.Plugin.Velox.Plugin.Services
 
                                     if (dataChannel != null)
                                     {
-                                        var element = ToElement((Dictionary<string, object>)dataChannel.ChannelMetadata.Metadata);
+                                        var element = ToElement(dataChannel.ChannelMetadata.Metadata);
                                         var channelGroupGuid = dataChannel.ChannelMetadata.ChannelGroupGuid;
 
                                         if (channelGroupGuid != null)

@@ -7,7 +7,7 @@ namespace Maps.Plugin.Velox.Plugin.Services
 {
     public class PropertiesCreatedEventArgs : EventArgs
     {
-        public PropertiesCreatedEventArgs(IMultiChannelVisibleLayer visibleLayer, Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.VisibleLayerData.IAnalyticsVisibleLayerProperties properties)
+        public PropertiesCreatedEventArgs(IMultiChannelVisibleLayer visibleLayer, IAnalyticsVisibleLayerProperties properties)
         {
             VisibleLayer = visibleLayer;
             AnalyticsVisibleLayerProperties = properties;
